@@ -6,7 +6,7 @@ namespace ZenreRen.Components;
 /// Parameters only; the markup decides how Level, IsOpen and OnToggle are used, since the class
 /// holds no toggle logic of its own.
 /// </summary>
-public class AccordionItem : ComponentBase
+public partial class AccordionItem : ComponentBase
 {
 	[Parameter]
 	public string Title { get; set; }
