@@ -19,7 +19,7 @@ namespace ZenreRen.Services.Windows
         private CancellationTokenSource? _cts;
         private bool _initialized;
 
-        private int _currentBitrate;
+        private int _currentBitrate = 500_000;
         private byte _currentNodeId;
 
         public event EventHandler<PositionPdo>? PositionReceived;
@@ -86,8 +86,8 @@ namespace ZenreRen.Services.Windows
             if (_initialized)
                 return Task.CompletedTask;
 
-            // _currentBitrate starts at zero, and MapBaudrate throws for any value not in its
-            // table, so a supported rate must be set through ChangeBitrate before the first call.
+            // _currentBitrate starts at 500 kbit/s, and MapBaudrate throws for any value not in its
+            // table, so ChangeBitrate must be given a supported rate.
             var bitrate = MapBaudrate(_currentBitrate);
 
             var status = PCANBasic.Initialize(channel, bitrate);
