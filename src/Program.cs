@@ -33,6 +33,7 @@ public class Program
             // is failing.
             app.UseExceptionHandler("/Error", createScopeForErrors: true);
         }
+        app.UseStatusCodePagesWithReExecute("/not-found", createScopeForStatusCodePages: true);
 
         app.UseStaticFiles();
         app.UseAntiforgery();

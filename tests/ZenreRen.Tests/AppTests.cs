@@ -23,6 +23,17 @@ public class AppTests : IClassFixture<WebApplicationFactory<Program>>
     }
 
     [Fact]
+    public async Task Answers_an_unknown_path_with_404_and_the_not_found_page_in_the_layout()
+    {
+        var response = await _factory.CreateClient().GetAsync("/nope");
+        var html = await response.Content.ReadAsStringAsync();
+
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, response.StatusCode);
+        Assert.Contains("Sorry, the content you are looking for does not exist.", html);
+        Assert.Contains("<a href=\"sick\"", html);
+    }
+
+    [Fact]
     public async Task Serves_the_blazor_script()
     {
         var response = await _factory.CreateClient().GetAsync("/_framework/blazor.web.js");
