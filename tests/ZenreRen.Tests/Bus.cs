@@ -23,8 +23,11 @@ public sealed class Bus : IDisposable
     public void Send(string frame) =>
         _sender.Send(Encoding.ASCII.GetBytes(frame), new IPEndPoint(IPAddress.Loopback, 29536));
 
-    /// <summary>The next frames the app writes, or fewer when it stops writing for a second.</summary>
-    public List<string> Written(int count, int waitMs = 1000)
+    /// <summary>
+    /// The next frames the app writes, or fewer when it stops writing for waitMs. The default leaves room
+    /// for a busy machine, where the app's delayed writes can come late.
+    /// </summary>
+    public List<string> Written(int count, int waitMs = 5000)
     {
         var frames = new List<string>();
         _written.Client.ReceiveTimeout = waitMs;

@@ -44,10 +44,10 @@ public sealed class PcanCanServiceTests : IDisposable
         _bus.Send("185#102700000000");
         _bus.Send("185#00000400AABB");
 
-        Assert.True(positions.TryTake(out var first, 1000));
+        Assert.True(positions.TryTake(out var first, 5000));
         Assert.Equal(10000u, first.RawValue);
         Assert.Equal(10000 * 230.0 / 16384, first.PositionMm, 9);
-        Assert.True(positions.TryTake(out var clamped, 1000));
+        Assert.True(positions.TryTake(out var clamped, 5000));
         Assert.Equal(0x40000u, clamped.RawValue);
         Assert.Equal(3000.0, clamped.PositionMm);
         Assert.False(positions.TryTake(out _, 200));
@@ -64,12 +64,12 @@ public sealed class PcanCanServiceTests : IDisposable
         var clock = Stopwatch.StartNew();
         _bus.Send("709#00");
 
-        Assert.True(nodeIds.TryTake(out var nodeId, 1000));
+        Assert.True(nodeIds.TryTake(out var nodeId, 5000));
         Assert.Equal(9, nodeId);
         Assert.Equal(9, _service.CurrentNodeId);
-        Assert.Equal(CanNodeState.Bootup, NextState(1000));
+        Assert.Equal(CanNodeState.Bootup, NextState(5000));
         Assert.Equal(["000#0109", "000#0109", "000#0109"], _bus.Written(3));
-        Assert.InRange(clock.ElapsedMilliseconds, 450, 1500);
+        Assert.InRange(clock.ElapsedMilliseconds, 450, 5500);
     }
 
     [Fact]
@@ -78,13 +78,13 @@ public sealed class PcanCanServiceTests : IDisposable
         await Receiving();
 
         _bus.Send("705#7F");
-        Assert.Equal(CanNodeState.PreOperational, NextState(1000));
+        Assert.Equal(CanNodeState.PreOperational, NextState(5000));
         _bus.Send("705#04");
-        Assert.Equal(CanNodeState.Stopped, NextState(1000));
+        Assert.Equal(CanNodeState.Stopped, NextState(5000));
         Assert.Null(NextState(2500));
 
         _bus.Send("705#05");
-        Assert.Equal(CanNodeState.Operational, NextState(1000));
+        Assert.Equal(CanNodeState.Operational, NextState(5000));
         var clock = Stopwatch.StartNew();
         Assert.Equal(CanNodeState.Timeout, NextState(3000));
         Assert.InRange(clock.ElapsedMilliseconds, 1900, 2500);

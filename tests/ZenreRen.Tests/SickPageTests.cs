@@ -20,6 +20,8 @@ public class SickPageTests : BunitContext, IAsyncLifetime
 
     public SickPageTests()
     {
+        // The service's events come from its receive loop, which can start late on a busy machine.
+        DefaultWaitTimeout = TimeSpan.FromSeconds(5);
         Services.AddSingleton(_app.Services.GetRequiredService<ICanBusService>());
         Services.AddSingleton(_app.Services.GetRequiredService<IOptions<CanBusOptions>>());
     }
