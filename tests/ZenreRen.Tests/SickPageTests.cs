@@ -110,6 +110,10 @@ public class SickPageTests : BunitContext, IAsyncLifetime
         page.WaitForAssertion(() => Assert.Contains("0x185", Rows(page).Keys));
         Assert.True(page.FindAll("button").Single(b => b.TextContent == "Apply Node ID").HasAttribute("disabled"));
 
+        page.Find(".nodeid-input").Change(300);
+        await Click(page, "Apply Node ID");
+        Assert.Empty(_bus.Written(1, 300));
+
         page.Find(".nodeid-input").Change(7);
         await Click(page, "Apply Node ID");
 

@@ -287,10 +287,9 @@ namespace ZenreRen.Components.Pages
 
         private async Task OnApplyNodeIdClicked()
         {
-          if (!_inputNodeId.HasValue) return;
+          // A value typed past the input's min/max is not applied, so the cast below never wraps.
+          if (_inputNodeId is not (>= 1 and <= 127)) return;
 
-          // The cast keeps only the low byte, so a value outside 0–255 typed past the input's
-          // min/max would wrap; 300 becomes 44.
           byte newNodeId = (byte)_inputNodeId.Value;
           // The old ID is read from the service at click time so the request targets the node's
           // current address.
