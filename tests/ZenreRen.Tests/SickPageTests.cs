@@ -100,6 +100,8 @@ public class SickPageTests : BunitContext, IAsyncLifetime
         Assert.Equal(["000#8105", "000#0105", "000#0105", "000#0105"], _bus.Written(4));
         _bus.Send("705#05");
         page.WaitForAssertion(() => Assert.Equal("Node State: Operational | Bitrate: 250 kbit/s | Node ID: 5", Status(page)));
+        _bus.Send("705#00");
+        Assert.Equal(["000#0105", "000#0105", "000#0105"], _bus.Written(3));
     }
 
     [Fact]

@@ -112,6 +112,8 @@ namespace ZenreRen.Services.Windows
 
             _cts = new CancellationTokenSource();
             var token = _cts.Token;
+            // A new loop has no stop to wait for, so a boot-up triggers NMT Start again.
+            _waitingStopAck = false;
 
             var channel = ParseChannel(_options.Channel);
 
@@ -303,7 +305,7 @@ namespace ZenreRen.Services.Windows
             SendNmtStop(_currentNodeId);
 
             // The loop is cancelled right after NMT Stop, so it may never see the Stopped
-            // heartbeat that would clear _waitingStopAck.
+            // heartbeat that would clear _waitingStopAck; the next Start clears it instead.
             _cts.Cancel();
             _cts = null;
 
