@@ -139,21 +139,19 @@ namespace ZenreRen.Services
         {
     
             var bauds = new Dictionary<byte, int>();
-            // Codes are handed out in order only to the bitrates flagged "1", so a code depends on
-            // which rates the file enables. With all nine enabled, 1000 kbit/s is 0 and 10 kbit/s
-            // is 8.
-            byte sensorValue = 0;
+            // Each bitrate keeps its own code, its place in this list, whichever rates the file
+            // enables: 1000 kbit/s is 0 and 10 kbit/s is 8. Only the rates flagged "1" are stored.
 
             // Read the baud flag and store in dictionary
-            if (GetValue("deviceinfo", "baudrate_1000") == "1") bauds[sensorValue++] = 1000000;
-            if (GetValue("deviceinfo", "baudrate_800")  == "1") bauds[sensorValue++] = 800000;
-            if (GetValue("deviceinfo", "baudrate_500")  == "1") bauds[sensorValue++] = 500000;
-            if (GetValue("deviceinfo", "baudrate_250")  == "1") bauds[sensorValue++] = 250000;
-            if (GetValue("deviceinfo", "baudrate_125")  == "1") bauds[sensorValue++] = 125000;
-            if (GetValue("deviceinfo", "baudrate_100")  == "1") bauds[sensorValue++] = 100000;
-            if (GetValue("deviceinfo", "baudrate_50")   == "1") bauds[sensorValue++] = 50000;
-            if (GetValue("deviceinfo", "baudrate_20")   == "1") bauds[sensorValue++] = 20000;
-            if (GetValue("deviceinfo", "baudrate_10")   == "1") bauds[sensorValue++] = 10000;
+            if (GetValue("deviceinfo", "baudrate_1000") == "1") bauds[0] = 1000000;
+            if (GetValue("deviceinfo", "baudrate_800")  == "1") bauds[1] = 800000;
+            if (GetValue("deviceinfo", "baudrate_500")  == "1") bauds[2] = 500000;
+            if (GetValue("deviceinfo", "baudrate_250")  == "1") bauds[3] = 250000;
+            if (GetValue("deviceinfo", "baudrate_125")  == "1") bauds[4] = 125000;
+            if (GetValue("deviceinfo", "baudrate_100")  == "1") bauds[5] = 100000;
+            if (GetValue("deviceinfo", "baudrate_50")   == "1") bauds[6] = 50000;
+            if (GetValue("deviceinfo", "baudrate_20")   == "1") bauds[7] = 20000;
+            if (GetValue("deviceinfo", "baudrate_10")   == "1") bauds[8] = 10000;
 
             return bauds;
         }
