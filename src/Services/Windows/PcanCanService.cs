@@ -316,6 +316,12 @@ namespace ZenreRen.Services.Windows
         public void Dispose()
         {
             Stop();
+
+            if (_initialized)
+            {
+                PCANBasic.Uninitialize(ParseChannel(_options.Channel));
+                _initialized = false;
+            }
         }
 
         // ===============================================
