@@ -184,6 +184,9 @@ public sealed class PcanBasicCanService : ICanBusService
 
     public async Task ApplyBitrateAsync(byte nodeId, int bitrate)
     {
+        // Polling pauses while WaitForStateAsync reads the SDO reply itself, and resumes after.
+        var polling = _receiveTask != null;
+        if (polling) Stop();
         try
         {
             // The node is put into pre-operational before the SDO write, then given 2 ms to
@@ -214,9 +217,14 @@ public sealed class PcanBasicCanService : ICanBusService
 
             // Neue Baudrate anwenden
             PCANBasic.Uninitialize(_channelHandle);
-            _ = PCANBasic.Initialize(_channelHandle, ToBaudrate(bitrate));
+            var result = PCANBasic.Initialize(_channelHandle, ToBaudrate(bitrate));
+            if (result != TPCANStatus.PCAN_ERROR_OK)
+            {
+                _channelInitialised = false;
+                throw new InvalidOperationException($"PCAN-Basic Initialisierungsfehler: {RetrieveError(result)}");
+            }
 
-            // The new bitrate is stored even if Initialize fails, because its result is discarded.
+            // The new bitrate is stored only once the channel is open at it.
             _bitrate = bitrate;
             _logger.LogInformation("Baudrate erfolgreich auf {Bitrate} geändert", bitrate);
         }
@@ -225,14 +233,19 @@ public sealed class PcanBasicCanService : ICanBusService
             _logger.LogError(ex, "Fehler beim Baudrate-Ändern");
             throw new InvalidOperationException($"Ungültiger Fehler beim Baudrate-Ändern: {ex.Message}", ex);
         }
+        finally
+        {
+            if (polling && _channelInitialised) Start();
+        }
     }
 
     public async Task ApplyNodeIdAsync(byte oldNodeId, byte newNodeId)
     {
+        var polling = _receiveTask != null;
+        if (polling) Stop();
         try
         {
-            // The node is addressed by its old ID, while the reply is expected at 0x580 plus the
-            // new ID.
+            // The node is addressed by its old ID and answers from it, at 0x580 plus the old ID.
             SendNmtPreOperational(oldNodeId);
             await Task.Delay(2);
 
@@ -240,12 +253,12 @@ public sealed class PcanBasicCanService : ICanBusService
             SendCanFrame(targetId, new byte[]
             {
                 0x2F, // SDO download expedited, 1 byte
-                0x01, 0x20, 0x00, // Index 0x2001.00
+                0x09, 0x20, 0x02, // Index 0x2009.02 = Node-ID
                 newNodeId, 0x00, 0x00, 0x00
             });
             await Task.Delay(500);
 
-            var state = WaitForStateAsync(newNodeId, CanNodeState.Operational, TimeSpan.FromSeconds(3));
+            var state = WaitForStateAsync(oldNodeId, CanNodeState.Operational, TimeSpan.FromSeconds(3));
             if (state != CanNodeState.Operational)
                 throw new InvalidOperationException($"Node {newNodeId} nach Node-ID-Änderung nicht operational");
 
@@ -259,6 +272,10 @@ public sealed class PcanBasicCanService : ICanBusService
         {
             _logger.LogError(ex, "Fehler beim Node-ID-Ändern");
             throw new InvalidOperationException($"Ungültiger Fehler beim Node-ID-Ändern: {ex.Message}", ex);
+        }
+        finally
+        {
+            if (polling) Start();
         }
     }
 
@@ -365,17 +382,20 @@ public sealed class PcanBasicCanService : ICanBusService
     /// </summary>
     private CanNodeState WaitForStateAsync(byte nodeId, CanNodeState expected, TimeSpan timeout)
     {
-        var cts = new CancellationTokenSource(timeout);
+        using var cts = new CancellationTokenSource(timeout);
 
         while (!cts.Token.IsCancellationRequested)
         {
-            Thread.Sleep(100);
             var result = PCANBasic.Read(_channelHandle, out TPCANMsg message, out TPCANTimestamp _);
 
+            // 0x60 confirms the download; an abort (0x80) means the node rejected the write.
             if (result == TPCANStatus.PCAN_ERROR_OK && message.ID == (uint)(0x580 + nodeId))
             {
-                return CanNodeState.Operational;
+                return message.DATA[0] == 0x60 ? CanNodeState.Operational : CanNodeState.Unknown;
             }
+
+            // Queued frames are read back to back; the pause comes only once the queue is empty.
+            if (result != TPCANStatus.PCAN_ERROR_OK) Thread.Sleep(100);
         }
 
         return CanNodeState.Unknown;
