@@ -1,6 +1,4 @@
 using Microsoft.AspNetCore.Components;
-using System;
-using System.Text;
 
 namespace ZenreRen.Components.Pages
 {
