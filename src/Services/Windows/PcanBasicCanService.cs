@@ -184,7 +184,7 @@ public sealed class PcanBasicCanService : ICanBusService
 
     public async Task ApplyBitrateAsync(byte nodeId, int bitrate)
     {
-        // Polling pauses while WaitForStateAsync reads the SDO reply itself, and resumes after.
+        // Polling pauses while WaitForState reads the SDO reply itself, and resumes after.
         var polling = _receiveTask != null;
         if (polling) Stop();
         try
@@ -211,7 +211,7 @@ public sealed class PcanBasicCanService : ICanBusService
             await Task.Delay(500);
 
             // Response warten
-            var state = WaitForStateAsync(nodeId, CanNodeState.Operational, TimeSpan.FromSeconds(3));
+            var state = WaitForState(nodeId, CanNodeState.Operational, TimeSpan.FromSeconds(3));
             if (state != CanNodeState.Operational)
                 throw new InvalidOperationException($"Node {nodeId} nach Baudrate-Änderung nicht operational");
 
@@ -258,7 +258,7 @@ public sealed class PcanBasicCanService : ICanBusService
             });
             await Task.Delay(500);
 
-            var state = WaitForStateAsync(oldNodeId, CanNodeState.Operational, TimeSpan.FromSeconds(3));
+            var state = WaitForState(oldNodeId, CanNodeState.Operational, TimeSpan.FromSeconds(3));
             if (state != CanNodeState.Operational)
                 throw new InvalidOperationException($"Node {newNodeId} nach Node-ID-Änderung nicht operational");
 
@@ -377,10 +377,10 @@ public sealed class PcanBasicCanService : ICanBusService
     }
 
     /// <summary>
-    /// This method blocks the calling thread despite its name. Any frames it reads here are
-    /// consumed and never reach HandleMessage.
+    /// This method blocks the calling thread. Any frames it reads here are consumed and never reach
+    /// HandleMessage.
     /// </summary>
-    private CanNodeState WaitForStateAsync(byte nodeId, CanNodeState expected, TimeSpan timeout)
+    private CanNodeState WaitForState(byte nodeId, CanNodeState expected, TimeSpan timeout)
     {
         using var cts = new CancellationTokenSource(timeout);
 
