@@ -128,8 +128,7 @@ namespace ZenreRen.Services
             // 230 mm over the scaling value; 0x4000 = 16384 gives about 0.01404 mm per count. A
             // value of 0 gives infinity rather than an exception, since this is floating-point
             // division.
-            double scale = 230.0 / scaling;
-            return scale;
+            return 230.0 / scaling;
         }
 
         /// <summary>

@@ -287,8 +287,7 @@ public sealed class PcanBasicCanService : ICanBusService
         {
             // NMT frames always use COB-ID 0 with two bytes: the command, then the node ID, where
             // 0 addresses all nodes.
-            var id = 0x000u;
-            SendCanFrame(id, command, nodeId);
+            SendCanFrame(0x000u, command, nodeId);
             _logger.LogInformation("NMT {Command} an Node {NodeId}", command, nodeId);
         }
         catch (Exception ex)
@@ -324,7 +323,7 @@ public sealed class PcanBasicCanService : ICanBusService
     {
         // The length is capped at the DATA array size, so a LEN above 8 cannot read past the
         // buffer.
-        var length = Math.Min((int)message.LEN, message.DATA.Length);
+        var length = Math.Min(message.LEN, message.DATA.Length);
         var dataHex = Convert.ToHexString(message.DATA, 0, length);
         var timestamp = DateTime.UtcNow;
         double? positionMm = null;
