@@ -7,7 +7,7 @@ using ZenreRen.Services.Windows;
 
 namespace ZenreRen.Tests;
 
-/// <summary>The rules the monitor's jobs rest on, through the EDS-driven service on the stand-in's bus.</summary>
+/// <summary>The rules the monitor page rests on, through the EDS-driven service on the stand-in's bus.</summary>
 [Collection("Bus")]
 public sealed class PcanCanServiceTests : IDisposable
 {
